@@ -1,0 +1,150 @@
+using System;
+using System.Threading;
+using MiscData;
+using StmParser;
+
+namespace Test
+{
+	public class TimedTestCase
+	{
+		public ThreadDelegate Body;
+		public int AbortDelayMs;
+		
+		public void InitTimedDefaults()
+		{
+		}
+		
+		public TimedTestCase(ThreadDelegate _p, int _t)
+		{
+			InitTimedDefaults();
+			Body = _p;
+			AbortDelayMs = _t;
+		}
+		protected internal TimedTestCase()
+		{
+			InitTimedDefaults();
+		}
+	}
+	public class TestExecution
+	{
+		public TimedTestCase Case;
+		
+		public bool res = false;
+		public Exception err = null;
+		
+		public Thread exec_thr;
+		
+		public void InitExecutionDefaults()
+		{
+		}
+		
+		public void RunBody()
+		{
+			// An abort thrown by WaitAndAbort is expected and not stored as an error.
+			try {Case.Body();}
+			catch(ThreadAbortException) {}
+			catch(Exception e) {err = e;}
+		}
+		
+		/// <summary>
+		/// res becomes true only after the delay ran out and the thread was aborted, so it marks a
+		/// timed-out run.
+		/// </summary>
+		public void WaitAndAbort()
+		{
+			PABCSystem.PABCSystem.Sleep(Case.AbortDelayMs);
+			exec_thr.Abort();
+			res = true;
+		}
+		
+		public TestExecution()
+		{
+			InitExecutionDefaults();
+		}
+	}
+	public class TesterException: Exception
+	{
+		public void InitExceptionDefaults()
+		{
+		}
+		
+		internal TesterException(string text): base(text)
+		{
+			InitExceptionDefaults();
+		}
+		protected internal TesterException()
+		{
+			InitExceptionDefaults();
+		}
+	}
+	public class CompletionCounter
+	{
+		public int done;
+		public object done_lock;
+		
+		public void InitCounterDefaults()
+		{
+		}
+		
+		public CompletionCounter()
+		{
+			InitCounterDefaults();
+		}
+	}
+	public class TestJob
+	{
+		public CompletionCounter Counter;
+		public string dir;
+		
+		public void InitJobDefaults()
+		{
+			if(string.IsNullOrEmpty(dir)) dir = "";
+		}
+		
+		public TestJob()
+		{
+			InitJobDefaults();
+		}
+	}
+	public class TestRunTask
+	{
+		public TestJob Job;
+		public Tester temp;
+		
+		public void InitRunTaskDefaults()
+		{
+		}
+		
+		public void Execute()
+		{
+			temp.Test(Job.dir);
+			// Several tasks can finish at once, so the increment needs the shared lock; done_lock
+			// must be set beforehand, as lock throws on null.
+			lock(Job.Counter.done_lock) ++Job.Counter.done;
+		}
+		
+		public TestRunTask()
+		{
+			InitRunTaskDefaults();
+		}
+	}
+	public class ScriptLoader
+	{
+		public Tester ActiveTester;
+		public ExecParams Params;
+		public StmParser.Script Script;
+		
+		public void InitParams()
+		{Params.gw();}
+		
+		public void CreateScript()
+		{Script = new StmParser.Script(ActiveTester.curr_dir+"\\"+ActiveTester.main_fname, Params);}
+		
+		public ScriptLoader()
+		{
+			// Params is not assigned before this call, so it must already be set when the
+			// constructor runs.
+			InitParams();
+		}
+	}
+}
