@@ -1,10 +1,43 @@
 using System;
 using System.Threading;
+using System.Threading.Tasks;
 using MiscData;
 using StmParser;
 
 namespace Test
 {
+	public delegate void ThreadDelegate();
+
+	public class Program
+	{
+		public static void Main()
+		{
+			Parallel.Invoke(new CompTester().Test, new ExecTester().Test);
+			Console.WriteLine("Done testing");
+		}
+
+		/// <summary>
+		/// Runs p, aborting it after t ms; true when it was aborted. An error of p is rethrown
+		/// wrapped.
+		/// </summary>
+		public static bool TimedExecute(ThreadDelegate p, int t)
+		{
+			var done = false;
+			var ex = new TestExecution() { Case = new TimedTestCase(() => { p(); done = true; }, t) };
+			ex.exec_thr = new Thread(ex.RunBody);
+			var waiter = new Thread(ex.WaitAndAbort);
+			ex.exec_thr.Start();
+			waiter.Start();
+			ex.exec_thr.Join();
+			// Only a body that ended by itself stops the waiter; after an abort it is let to set res.
+			if (done || ex.err != null)
+				waiter.Abort();
+			waiter.Join();
+			if (ex.err != null)
+				throw new Exception("", ex.err);
+			return !done && ex.res;
+		}
+	}
 	public class TimedTestCase
 	{
 		public ThreadDelegate Body;

@@ -48,7 +48,7 @@ namespace Test
             curr_dir = test_dir;
             // A folder holding "0.sactd" is a leaf test; without one it is treated as a group and
             // every subfolder is tested on its own thread.
-            sfn = test_dir + @"\0.sactd";
+            sfn = Path.Combine(test_dir, "0.sactd");
             if (!File.Exists(sfn))
             {
                 var done = new CompletionCounter() { done = 0, done_lock = new object() };
@@ -286,7 +286,7 @@ namespace Test
 		/// </summary>
 		internal void Test()
         {
-            Test(@"TestSuite\TestComp");
+            Test(Path.Combine("TestSuite", "TestComp"));
         }
 
         internal override void Test(string dir)
@@ -309,6 +309,115 @@ namespace Test
             catch (Exception e)
             {
                 Console.WriteLine($"Exception in {dir}: {e}");
+            }
+        }
+    }
+
+    public class ExecTester : Tester
+    {
+        internal string exp_otp;
+        internal string exp_exec_err;
+
+        public const int TimeToExec = 5000;
+
+        internal override Tester Copy()
+        {
+            return new ExecTester();
+        }
+
+        /// <summary>
+        /// Besides the compile settings reads the expected output and the expected exec error.
+        /// </summary>
+        internal override System.Collections.Generic.Dictionary<string, string> LoadSettings()
+        {
+            var vdic = base.LoadSettings();
+            vdic.TryGetValue("#ExpOtp", out exp_otp);
+            vdic.TryGetValue("#ExpExecErr", out exp_exec_err);
+            return vdic;
+        }
+
+        /// <summary>
+        /// Runs the whole execution suite from the fixed relative folder.
+        /// </summary>
+        internal void Test()
+        {
+            Test(Path.Combine("TestSuite", "TestExec"));
+        }
+
+        internal override void Test(string dir)
+        {
+            try
+            {
+                if (StartTesting(dir))
+                    return;
+
+                LoadSettings();
+                var scripts = TemplatedCompile();
+                // The compiled and the reloaded script are run side by side.
+                if (scripts != null)
+                {
+                    var runner = new ExecTesterRunner(dir) { Owner = this };
+                    System.Threading.Tasks.Parallel.Invoke(Array.ConvertAll(scripts, runner.CreateRunAction));
+                }
+            }
+            catch (TesterException e)
+            {
+                Console.WriteLine(e.Message);
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine($"Exception in {dir}: {e}");
+            }
+        }
+
+        /// <summary>
+        /// Runs the script, compares its output with the expected one and checks the expected error.
+        /// </summary>
+        internal void TemplatedExecute(StmParser.Script s)
+        {
+            var writer = new ExecOutputWriter() { Runner = new ScriptExecutionHandler(s) { Executor = this }, Output = new System.Text.StringBuilder() };
+            s.otp = writer.WriteLine;
+            s.susp_called = writer.WriteSuspended;
+            s.stoped = writer.WriteStopped;
+            try
+            {
+                if (Program.TimedExecute(writer.Execute, TimeToExec))
+                    writer.Output.Append("%aborted");
+                var otp = writer.Output.ToString().Replace("#", @"\#").TrimEnd('\n');
+                // Both scripts of a case run at once, so the expectation is read and updated under the lock.
+                lock (this)
+                {
+                    if (exp_otp == null)
+                    {
+                        File.AppendAllText(sfn, "\n #ExpOtp\n" + otp + "\n");
+                        Console.WriteLine($"Warning! .sactd updated for {curr_dir}");
+                        exp_otp = otp;
+                    }
+                    else if (otp != exp_otp)
+                    {
+                        switch (MessageBox.Show($"{curr_dir}:\n\nsrc:\n{File.ReadAllText(Path.Combine(curr_dir, main_fname)).Trim('\n')}\n\n\nexp:\n{exp_otp}\n\n\ngot:\n{otp}\n\n\nUpdate expected output?", "Wrong output", MessageBoxButtons.YesNoCancel))
+                        {
+                            case DialogResult.Yes:
+                                File.AppendAllText(sfn, "\n #ExpOtp\n" + otp + "\n");
+                                Console.WriteLine($"%Warning! .sactd updated for {curr_dir}");
+                                exp_otp = otp;
+                                break;
+                            case DialogResult.Cancel:
+                                Environment.Exit(0);
+                                break;
+                        }
+                    }
+                }
+                if (exp_exec_err != null)
+                    throw new TesterException($"{curr_dir}: Error, expected exec error not found\n");
+            }
+            catch (TesterException e)
+            {
+                throw new TesterException(e.Message);
+            }
+            catch (Exception e)
+            {
+                writer.Runner.HandleExecError(e);
             }
         }
     }
