@@ -7,7 +7,7 @@ using Xunit;
 
 public class ScriptTests
 {
-    const string All = "!SngDef k=num:const=2*3\n!FRef \"sub\\\\lib.sac\"\n\tx=k+1\nOutput \"x=\"+x\nRandom r\nSleep r*10\n#b\nOutput r\nHalt\nOutput \"skipped\"\n#c\nSleep 5\n";
+    const string All = "!SngDef k=num:const=2*3\n!FRef \"sub\\\\lib.sac\" \"sub/lib.sac\"\n\tx=k+1\nOutput \"x=\"+x\nRandom r\nSleep r*10\n#b\nOutput r\nHalt\nOutput \"skipped\"\n#c\nSleep 5\n";
 
     [Fact]
     public void PrintsEachStatementAndDirective()

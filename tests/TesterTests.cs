@@ -52,7 +52,8 @@ public class TesterTests
         Assert.EndsWith("\n #ExpOtp\na\n%halted\n%stoped\n", Accept(d));
         Assert.Equal("", H.Console(() => new ExecTester().Test(d)));
         File.AppendAllText(Path.Combine(d, "0.sactd"), "#ExpExecErr\nboom\n");
-        Assert.Contains($"{d}: Error, expected exec error not found\n", H.Console(() => new ExecTester().Test(d)));
+        var missing = $"{d}: Error, expected exec error not found\n\n";
+        Assert.Equal(missing + missing, H.Console(() => new ExecTester().Test(d)));
         d = H.Dir("Main.sac", "Random r\nSleep -1-r\n", "0.sactd", "#ExpExecErr\nInvalid sleep length -1\n");
         H.Console(() => new ExecTester().Test(d));
         Accept(d);
