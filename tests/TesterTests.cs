@@ -6,25 +6,20 @@ using Xunit;
 
 public class TesterTests
 {
-    /// <summary>Takes the expectations the tester proposed (keys written with a leading space).</summary>
-    static string Accept(string dir)
-    {
-        var sfn = Path.Combine(dir, "0.sactd");
-        var text = File.ReadAllText(sfn);
-        File.WriteAllText(sfn, text.Replace("\n #", "\n#"));
-        return text;
-    }
+    static string Settings(string dir) => File.ReadAllText(Path.Combine(dir, "0.sactd"));
 
     [Fact]
     public void CompTesterRecordsHoldsAndChecksErrors()
     {
         var d = H.Dir("Main.sac", "x=1+2\nOutput x\n", "0.sactd", "");
         Assert.Equal($"Warning! .sactd updated for {d}\n", H.Console(() => new CompTester().Test(d)));
-        Assert.Equal("\n #ExpOptCode\n(file Main.sac)\n\\#\nx=3\nOutput \"3\" //Const\n", Accept(d));
+        Assert.Equal("\n #ExpOptCode\n(file Main.sac)\n\\#\nx=3\nOutput \"3\" //Const\n", Settings(d));
         Assert.Equal("", H.Console(() => new CompTester().Test(d)));
         File.AppendAllText(Path.Combine(d, "0.sactd"), "#ExpCompErr\nboom\n");
         Assert.Equal($"{d}: Error, expected error not found\n\n", H.Console(() => new CompTester().Test(d)));
-        d = H.Dir("Main.sac", "x=\n", "0.sactd", "#ExpCompErr\nCan't parse \"\": operand expected\n");
+        d = H.Dir("Main.sac", "x=\n", "0.sactd", "#ExpCompErr\n");
+        H.Console(() => new CompTester().Test(d));
+        Assert.EndsWith("\n #ExpCompErr\nCan't parse \"\": operand expected\n", Settings(d));
         Assert.Equal("", H.Console(() => new CompTester().Test(d)));
     }
 
@@ -49,14 +44,13 @@ public class TesterTests
     {
         var d = H.Dir("Main.sac", "Output \"a\"\nHalt\n", "0.sactd", "");
         H.Console(() => new ExecTester().Test(d));
-        Assert.EndsWith("\n #ExpOtp\na\n%halted\n%stoped\n", Accept(d));
+        Assert.EndsWith("\n #ExpOtp\na\n%halted\n%stoped\n", Settings(d));
         Assert.Equal("", H.Console(() => new ExecTester().Test(d)));
         File.AppendAllText(Path.Combine(d, "0.sactd"), "#ExpExecErr\nboom\n");
         var missing = $"{d}: Error, expected exec error not found\n\n";
         Assert.Equal(missing + missing, H.Console(() => new ExecTester().Test(d)));
         d = H.Dir("Main.sac", "Random r\nSleep -1-r\n", "0.sactd", "#ExpExecErr\nInvalid sleep length -1\n");
         H.Console(() => new ExecTester().Test(d));
-        Accept(d);
         Assert.Equal("", H.Console(() => new ExecTester().Test(d)));
     }
 

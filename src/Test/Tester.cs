@@ -84,10 +84,10 @@ namespace Test
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i];
-                if (!line.StartsWith("#"))
+                if (!line.TrimStart(' ').StartsWith("#"))
                     continue;
                 var sb = new System.Text.StringBuilder();
-                var vname = line;
+                var vname = line.TrimStart(' ');
                 // Consumes the following lines as this key's value until the next line starting
                 // with "#" or " #"; stepping i back lets the outer loop see that header line
                 // again.
@@ -102,11 +102,10 @@ namespace Test
                     sb.Append(line);
                     sb.Append('\n');
                 }
-                // Headers written with a leading space (" #ExpOptCode", " #ExpCompErr") never
-                // start with "#", so they are not taken as keys here; only headers at column 0 are
-                // read.
+                // Headers the tester appends carry a leading space (" #ExpOptCode", " #ExpCompErr");
+                // they are read like those at column 0, and a later header overrides an earlier one.
                 if (!vname.StartsWith(" "))
-                    vdic.Add(vname, sb.ToString().TrimEnd('\n'));//убирает \n в конце после последней команды
+                    vdic[vname] = sb.ToString().TrimEnd('\n');//убирает \n в конце после последней команды
             }
             return vdic;
         }
