@@ -84,7 +84,7 @@ namespace Test
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i];
-                if (!line.TrimStart(' ').StartsWith("#"))
+                if (!line.StartsWith("#") && !line.StartsWith(" #"))
                     continue;
                 var sb = new System.Text.StringBuilder();
                 var vname = line.TrimStart(' ');
