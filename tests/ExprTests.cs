@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using ExprParser;
 using Xunit;
-using static ExprParser_implementation______.ExprParser_implementation______;
+using static ExprParser.StrUtils;
 
 public class ExprTests
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using static ExprParser_implementation______.ExprParser_implementation______;
+using static ExprParser.StrUtils;
 
 namespace ExprParser
 {

@@ -1,9 +1,8 @@
-using ExprParser_implementation______;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using static ExprParser_implementation______.ExprParser_implementation______;
+using static ExprParser.StrUtils;
 
 namespace ExprParser
 {

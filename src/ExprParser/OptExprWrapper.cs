@@ -1,4 +1,3 @@
-using ExprParser_implementation______;
 using System;
 using System.Collections.Generic;
 using System.IO;

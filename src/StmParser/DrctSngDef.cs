@@ -18,8 +18,8 @@ namespace StmParser
 		public static void Create(StmBlock bl, string[] par)
 		{
 			if(par.Length < 2) throw new InsufficientStmParamCount(bl.scr, 2, par);
-			var expr = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(par[1], ":", 2);
-			var vtype_pair = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(expr[0], "=", 2);
+			var expr = StrUtils.SmartSplit(par[1], ":", 2);
+			var vtype_pair = StrUtils.SmartSplit(expr[0], "=", 2);
 			var vname = vtype_pair[0].ToLower();
 			bool var_t;
 			if(vtype_pair[1].ToLower() == "num") var_t = true;
@@ -33,7 +33,7 @@ namespace StmParser
 			else if(expr[1].ToLower().StartsWith("const")) //Если константа...
 			{
 				vat = VarAccessT.init_only;
-				expr = ExprParser_implementation______.ExprParser_implementation______.SmartSplit(expr[1], "=", 2); //Получаем константное значение..
+				expr = StrUtils.SmartSplit(expr[1], "=", 2); //Получаем константное значение..
 				if(expr[0].ToLower() != "const") throw new InvalidUseOfConstDefException(null); //Убеждаемся в том, что запись корректна..
 				if(expr.Length != 2) throw new InvalidUseOfConstDefException(null); //Проверяем, что значение имеется..
 				var con_expr = ExprParser.Expr.FromString(expr[1]); //Превращаем его из строки в выражение..

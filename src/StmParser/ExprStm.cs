@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using ExprParser;
-using static ExprParser_implementation______.ExprParser_implementation______;
+using static ExprParser.StrUtils;
 
 namespace StmParser
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ExprParser;
-using static ExprParser_implementation______.ExprParser_implementation______;
+using static ExprParser.StrUtils;
 
 namespace StmParser
 {

@@ -97,7 +97,7 @@ namespace StmParser
 		public override string ToString()
 		{
 			string res = "";
-			res = string.Format("Output \"{0}\" //Const", ExprParser_implementation______.ExprParser_implementation______.EscapeStrSyms(OutputText));
+			res = string.Format("Output \"{0}\" //Const", StrUtils.EscapeStrSyms(OutputText));
 			return res;
 		}
 		

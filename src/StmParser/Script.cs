@@ -5,8 +5,7 @@ using System.Linq;
 using System.Text;
 using ExprParser;
 using MiscData;
-using StmParser_implementation______;
-using static ExprParser_implementation______.ExprParser_implementation______;
+using static ExprParser.StrUtils;
 
 namespace StmParser
 {

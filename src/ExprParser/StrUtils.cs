@@ -1,9 +1,8 @@
-using ExprParser;
 using System.Collections.Generic;
 
-namespace ExprParser_implementation______
+namespace ExprParser
 {
-    public static class ExprParser_implementation______
+    public static class StrUtils
     {
         /// <summary>
         /// Positions are 1-based. Whole (…), […] and "…" groups are stepped over; inside a string a

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace StmParser_implementation______
+namespace StmParser
 {
 	public class ExprStmFilter
 	{

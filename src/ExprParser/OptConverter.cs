@@ -1,9 +1,8 @@
-using ExprParser;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace ExprParser_implementation______
+namespace ExprParser
 {
     /// <summary>
     /// Turns parsed expressions into optimized forms. One instance gathers the variable names used
@@ -83,8 +82,8 @@ namespace ExprParser_implementation______
             {
                 // The search for the bracket starts at 1, so an opening bracket in the first
                 // position is not found there.
-                var open_ind = ExprParser_implementation______.FindNext(e.name, 1, '[');
-                var close_ind = ExprParser_implementation______.FindNext(e.name, open_ind + 1, ']');
+                var open_ind = StrUtils.FindNext(e.name, 1, '[');
+                var close_ind = StrUtils.FindNext(e.name, open_ind + 1, ']');
                 // The closing bracket must be the last character, so text after an index is
                 // rejected.
                 if (close_ind != e.name.Length)
@@ -94,7 +93,7 @@ namespace ExprParser_implementation______
                 var inds = e.name.Substring(open_ind, close_ind - open_ind - 1);
                 if (inds.Contains(".."))
                 {
-                    var ind = ExprParser_implementation______.SmartSplit(inds, "..", -1);
+                    var ind = StrUtils.SmartSplit(inds, "..", -1);
                     if (ind.Length != 2)
                         throw new InvalidVarException(e.name, "Invalid use of string cuting");
                     // The index part is cut off the name, so only the base name is recorded.
