@@ -58,10 +58,10 @@ namespace ExprParser
         internal IOptFuncExpr GetOptFuncExpr(FuncExpr e)
         {
             // Lowered here so that function names match without regard to case.
-            var err_name = e.name.ToLower();
-            if (!FuncTypes.ContainsKey(err_name))
+            var fname = e.name.ToLower();
+            if (!FuncTypes.ContainsKey(fname))
                 throw new UnknownFunctionNameException(e, e.name);
-            var parConstr = FuncTypes[err_name];
+            var parConstr = FuncTypes[fname];
             return parConstr(Array.ConvertAll(e.par, a => GetOptExpr(a) as OptExprBase));
         }
 

@@ -4,7 +4,7 @@ namespace MiscData
     {
         public bool SupprIO;
 
-        public void gw()
+        public void InitDefaults()
         {
             SupprIO = false;
         }

@@ -142,7 +142,7 @@ namespace Test
 	public class TestRunTask
 	{
 		public TestJob Job;
-		public Tester temp;
+		public Tester tester;
 		
 		public void InitRunTaskDefaults()
 		{
@@ -150,7 +150,7 @@ namespace Test
 		
 		public void Execute()
 		{
-			temp.Test(Job.dir);
+			tester.Test(Job.dir);
 			// Several tasks can finish at once, so the increment needs the shared lock; done_lock
 			// must be set beforehand, as lock throws on null.
 			lock(Job.Counter.done_lock) ++Job.Counter.done;
@@ -168,7 +168,7 @@ namespace Test
 		public StmParser.Script Script;
 		
 		public void InitParams()
-		{Params.gw();}
+		{Params.InitDefaults();}
 		
 		public void CreateScript()
 		{Script = new StmParser.Script(ActiveTester.curr_dir+"\\"+ActiveTester.main_fname, Params);}

@@ -52,21 +52,19 @@ namespace Test
             if (!File.Exists(sfn))
             {
                 var done = new CompletionCounter() { done = 0, done_lock = new object() };
-                var c = 0;
-                var dir = "";
+                var started = 0;
                 foreach (var curr_test_dir in Directory.EnumerateDirectories(curr_dir))
                 {
-                    dir = curr_test_dir;
-                    var l = new TestJob() { Counter = done, dir = dir };
+                    var job = new TestJob() { Counter = done, dir = curr_test_dir };
                     // Each subfolder gets its own Copy(), so parallel threads do not share
                     // curr_dir, sfn or the expected values.
-                    var k = new TestRunTask() { Job = l, temp = this.Copy() };
-					c++;
-                    new System.Threading.Thread(k.Execute).Start();
+                    var task = new TestRunTask() { Job = job, tester = Copy() };
+					started++;
+                    new System.Threading.Thread(task.Execute).Start();
                 }
                 // Busy-waits until every started thread has bumped the shared counter; if a thread
                 // never bumps it, this loop never ends.
-                while (done.done < c)
+                while (done.done < started)
                     System.Threading.Thread.Sleep(10);
                 return true;
             }
@@ -196,8 +194,8 @@ namespace Test
                 ms.Position = 0;
                 // Round-trips through serialization and reloads from the stream; the reloaded
                 // script must print the same code again.
-                var s3 = StmParser.Script.LoadNew(Path.GetFullPath(curr_dir + @"\" + main_fname), ms, loader.Params);
-				code = s3.ToString().Replace("#", @"\#").TrimEnd('\n');//убирает \n в конце после последней команды
+                var loaded = StmParser.Script.LoadNew(Path.GetFullPath(curr_dir + @"\" + main_fname), ms, loader.Params);
+				code = loaded.ToString().Replace("#", @"\#").TrimEnd('\n');//убирает \n в конце после последней команды
                 if (code != exp_opt_code)
                 {
                     if (MessageBox.Show($"{curr_dir}:\n\nsrc:\n{File.ReadAllText(curr_dir + @"\" + main_fname).Trim('\n')}\n\n\nexp:\n{exp_opt_code}\n\n\ngot:\n{code}\n", "Wrong code after serializing", MessageBoxButtons.OKCancel) == DialogResult.Cancel)
@@ -210,7 +208,7 @@ namespace Test
                     throw new TesterException($"{curr_dir}: Error, expected error not found\n");
                 }
 
-                res = new StmParser.Script[] { s, s3 };
+                res = new StmParser.Script[] { s, loaded };
             }
             catch (TesterException e)
             {
