@@ -15,12 +15,10 @@ namespace StmParser
 		
 		public static void Create(StmBlock bl, string[] par)
 		{
-			string last_s = "";
 			foreach(string s in par.Skip(1))
 			{
-				last_s = s;
 				OptExprBase expr = OptExprWrapper.FromExpr(ExprParser.Expr.FromString(s), null).GetMain();
-				expr = expr.Optimize() as OptExprBase;
+				expr = expr.Optimize();
 				// Each path must reduce to a literal; the file is read right away, in the order
 				// the parameters are given.
 				if(!(expr is IOptLiteralExpr)) throw new ConstExprExpectedException(s, expr);

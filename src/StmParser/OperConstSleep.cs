@@ -43,9 +43,7 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string res = "";
-			res = string.Format("Sleep {0} //Const", Duration);
-			return res;
+			return string.Format("Sleep {0} //Const", Duration);
 		}
 		
 		protected internal OperConstSleep()
@@ -96,9 +94,7 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string res = "";
-			res = string.Format("Output \"{0}\" //Const", StrUtils.EscapeStrSyms(OutputText));
-			return res;
+			return string.Format("Output \"{0}\" //Const", StrUtils.EscapeStrSyms(OutputText));
 		}
 		
 		protected internal OperConstOutput()

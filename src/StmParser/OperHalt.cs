@@ -49,9 +49,7 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string res = "";
-			res = "Halt //Const";
-			return res;
+			return "Halt //Const";
 		}
 		
 		public OperHalt(): base()

@@ -57,12 +57,10 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string res = "";
 			StringBuilder sb = new StringBuilder();
 			sb.Append("Output "); sb.Append(OutputValue.ToString());
 			AddVarTypesComments(sb, OutputValue.GetAllExprs());
-			res = sb.ToString();
-			return res;
+			return sb.ToString();
 		}
 		
 		protected internal OperOutput()

@@ -21,7 +21,7 @@ namespace StmParser
 		public override void CheckSngDef() {ScriptRef.CheckCanOverride(vname, Block.fname);}
 		
 		public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
-		{StmBase res = this; nvn.Add(vname); svn.Remove(vname); if(ovn != null) ovn.Remove(vname); return res;}
+		{nvn.Add(vname); svn.Remove(vname); if(ovn != null) ovn.Remove(vname); return this;}
 		public override StmBase Optimize(HashSet<string> nvn, HashSet<string> svn)
 		{return Simplify(nvn,svn,null);}
 		public override StmBase FinalOptimize(HashSet<string> nvn, HashSet<string> svn,
@@ -56,9 +56,7 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string res = "";
-			res = string.Format("Random {0} //Const", vname);
-			return res;
+			return string.Format("Random {0} //Const", vname);
 		}
 		
 		protected internal OperRandom()

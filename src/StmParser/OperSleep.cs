@@ -62,12 +62,10 @@ namespace StmParser
 		
 		public override string ToString()
 		{
-			string res = "";
 			StringBuilder sb = new StringBuilder();
 			sb.Append("Sleep "); sb.Append(LengthValue.ToString());
 			AddVarTypesComments(sb, LengthValue.GetAllExprs());
-			res = sb.ToString();
-			return res;
+			return sb.ToString();
 		}
 		
 		protected internal OperSleep()

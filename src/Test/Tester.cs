@@ -76,7 +76,6 @@ namespace Test
         /// </summary>
         internal System.Collections.Generic.Dictionary<string, string> GetSettingsDict()
         {
-            bool b = false;
             var vdic = new System.Collections.Generic.Dictionary<string, string>();
             var lines = File.ReadAllLines(sfn);
             for (int i = 0; i < lines.Length; i++)
@@ -92,7 +91,7 @@ namespace Test
                 for (i = i + 1; i < lines.Length; i++)
                 {
                     line = lines[i];
-                    if (line.StartsWith("#") || b || line.StartsWith(" #"))
+                    if (line.StartsWith("#") || line.StartsWith(" #"))
                     {
                         i--;
                         break;
@@ -102,8 +101,7 @@ namespace Test
                 }
                 // Headers the tester appends carry a leading space (" #ExpOptCode", " #ExpCompErr");
                 // they are read like those at column 0, and a later header overrides an earlier one.
-                if (!vname.StartsWith(" "))
-                    vdic[vname] = sb.ToString().TrimEnd('\n');//убирает \n в конце после последней команды
+                vdic[vname] = sb.ToString().TrimEnd('\n');//убирает \n в конце после последней команды
             }
             return vdic;
         }
@@ -139,7 +137,7 @@ namespace Test
 					SupprIO = true
                 };
                 var loader = new ScriptLoader() { ActiveTester = this, Params = eps };
-				if (Program.TimedExecute(new ThreadDelegate(loader.CreateScript), TimeToComp))
+				if (Program.TimedExecute(loader.CreateScript, TimeToComp))
 					throw new TesterException($"{curr_dir}: Error, compiling took too long!\n");
 				var s = loader.Script;
 
@@ -292,8 +290,7 @@ namespace Test
             {
                 // true means dir was a group folder whose subfolders were already tested, so there
                 // is nothing left to compile here.
-                var b = StartTesting(dir);
-                if (b)
+                if (StartTesting(dir))
                     return;
 
                 LoadSettings();
@@ -441,7 +438,7 @@ namespace Test
                 {
                     case DialogResult.Yes:
                         lock (Executor)
-                            File.AppendAllText($@"{Executor.sfn}", "\n #ExpExecErr\n" + mess + "\n");
+                            File.AppendAllText(Executor.sfn, "\n #ExpExecErr\n" + mess + "\n");
                         Console.WriteLine($"%Warning! .sactd updated for {Executor.curr_dir}\n");
                         return;
                     case DialogResult.Cancel:
