@@ -174,12 +174,9 @@ namespace ExprParser
         }
 
         /// <summary>
-        /// Both properties expose the same shared table, so replacing it through either one affects
-        /// every converter.
+        /// Exposes the shared table, so replacing it affects every converter.
         /// </summary>
         public static Dictionary<string, Func<OptExprBase[], IOptFuncExpr>> FunctionTypeTable { get => FuncTypes; set => FuncTypes = value; }
-
-        public static Dictionary<string, Func<OptExprBase[], IOptFuncExpr>> FunctionTypeLookup { get => FuncTypes; set => FuncTypes = value; }
 
         static OptConverter()
         {

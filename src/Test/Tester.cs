@@ -13,8 +13,6 @@ namespace Test
 
         public const int TimeToComp = 2000;
 
-        public string TestDir { get => curr_dir; set => curr_dir = value; }
-        public string SettingsFileName { get => sfn; set => sfn = value; }
         public string TestDirectory { get => curr_dir; set => curr_dir = value; }
         public string ExpectedOptCode { get => exp_opt_code; set => exp_opt_code = value; }
         public string SettingsPath { get => sfn; set => sfn = value; }
